@@ -11,6 +11,7 @@ using Microsoft.Win32;
 
 internal static class SetupProgram {
     internal static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
+    internal static readonly string Server = Environment.GetEnvironmentVariable("NORDALIO_SERVER") ?? "https://members.example";
 
     internal static string Root {
         get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NordaLio", "Viewer"); }

@@ -188,10 +188,10 @@ internal sealed class SetupWindow : Form {
     }
 
     private async Task<Dictionary<string, object>> JsonRequest(string path, object body) {
-        using (HttpRequestMessage request = new HttpRequestMessage(body == null ? HttpMethod.Get : HttpMethod.Post, "https://members.example" + path)) {
+        using (HttpRequestMessage request = new HttpRequestMessage(body == null ? HttpMethod.Get : HttpMethod.Post, SetupProgram.Server + path)) {
             if (body != null) {
                 request.Content = new StringContent(SetupProgram.Json.Serialize(body), Encoding.UTF8, "application/json");
-                request.Headers.TryAddWithoutValidation("Origin", "https://members.example");
+                request.Headers.TryAddWithoutValidation("Origin", SetupProgram.Server);
             }
             using (HttpResponseMessage response = await client.SendAsync(request, stop.Token))
             {
@@ -271,7 +271,7 @@ internal sealed class SetupWindow : Form {
                 while (done < total) {
                     stop.Token.ThrowIfCancellationRequested();
                     long end = Math.Min(total - 1, done + 16777216 - 1);
-                    using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, "https://members.example" + download)) {
+                    using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, SetupProgram.Server + download)) {
                         request.Headers.Range = new RangeHeaderValue(done, end);
                         request.Headers.TryAddWithoutValidation("If-Range", "\"" + expected + "\"");
                         using (HttpResponseMessage responseMessage = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, stop.Token))
