@@ -16,7 +16,7 @@ using System.Web.Script.Serialization;
 internal static class MembersServer {
     private static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
     private static readonly HashSet<string> Sessions = new HashSet<string>();
-    private static string account, archive, sha256, version;
+    private static string account, archive, sha256, version, download;
     private static long length;
 
     internal static void Main(string[] args) {
@@ -29,6 +29,7 @@ internal static class MembersServer {
             using (SHA256 hash = SHA256.Create()) using (FileStream input = File.OpenRead(archive)) sha256 = BitConverter.ToString(hash.ComputeHash(input)).Replace("-", "").ToLowerInvariant();
             length = new FileInfo(archive).Length;
             version = options["--version"];
+            download = "/api/delivery/files/" + sha256.Substring(0, 16);
             Console.WriteLine("package " + version + " " + sha256 + " " + length + " " + archive);
         }
         HttpListener listener = new HttpListener();
@@ -61,9 +62,9 @@ internal static class MembersServer {
             } else if (!signedIn) {
                 Send(response, 401, new { error = "로그인이 필요합니다. 다시 로그인해 주세요." });
             } else if (request.HttpMethod == "GET" && path == "/api/delivery/core") {
-                object[] packages = archive == null ? new object[0] : new object[] { new { version = version, sha256 = sha256, bytes = length, download = "/api/delivery/files/" + sha256.Substring(0, 16) } };
+                object[] packages = archive == null ? new object[0] : new object[] { new { version = version, sha256 = sha256, bytes = length, download = download } };
                 Send(response, 200, new { packages = packages });
-            } else if (request.HttpMethod == "GET" && archive != null && path == "/api/delivery/files/" + sha256.Substring(0, 16)) {
+            } else if (request.HttpMethod == "GET" && archive != null && path == download) {
                 long from = 0, to = length - 1;
                 string etag = "\"" + sha256 + "\"";
                 Match range = Regex.Match(request.Headers["Range"] ?? "", @"^bytes=(\d+)-(\d+)$");

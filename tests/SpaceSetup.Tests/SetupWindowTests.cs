@@ -91,6 +91,10 @@ public class SetupWindowTests : IClassFixture<MembersSite>, IDisposable {
 
     private static void Click(SetupWindow window, string button, SetupWindow.View until) {
         Field<Button>(window, button).PerformClick();
+        Settle(window, until);
+    }
+
+    private static void Settle(SetupWindow window, SetupWindow.View until) {
         Wait(() => !Field<bool>(window, "busy"), 120);
         Assert.Equal(until, window.CurrentView);
     }
@@ -158,8 +162,7 @@ public class SetupWindowTests : IClassFixture<MembersSite>, IDisposable {
         Assert.Equal("이메일과 비밀번호를 입력해 주세요. 이전에 받은 설치 자료는 이어받습니다.", State(window));
         Install(window, "secret", null);
         window.Close();
-        Wait(() => !Field<bool>(window, "busy"), 60);
-        Assert.Equal(SetupWindow.View.Stopped, window.CurrentView);
+        Settle(window, SetupWindow.View.Stopped);
         Assert.False(window.IsDisposed);
         Click(window, "install", SetupWindow.View.Login);
         Field<Button>(window, "cancel").PerformClick();
